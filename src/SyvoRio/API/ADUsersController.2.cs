@@ -1,0 +1,562 @@
+using Microsoft.Win32;
+using System;
+using System.Deployment.Internal;
+using System.DirectoryServices;
+using System.DirectoryServices.AccountManagement;
+using System.Net;
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Web.Http;
+using System.IO;
+using System.Text;
+
+
+namespace SyvoRio.API
+{
+    [RoutePrefix("api/{param1}")]
+    public class ADUsersController : ApiController
+    {
+        public static string BytesToString(byte[] bytes)
+        {
+            string result = "";
+            foreach (byte b in bytes) result += b.ToString("x2");
+            return result;
+        }
+
+        [Route("activeusers")]
+        public string GetActiveUsers(string param1)
+        {
+            if (param1 == Properties.Settings.Default.directoryKey)
+            {
+                string requestContent;
+
+                string uhash = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\ObvelorSSO", true).GetValue("uhash") as string;
+                string filecheck;
+                try
+                {
+
+                    var workingDirectory = Environment.GetEnvironmentVariable("Temp", EnvironmentVariableTarget.Machine);
+
+                    workingDirectory = workingDirectory.Replace("\\", @"/");
+
+                    var fileDir = workingDirectory + "ObvelorSSO/output.txt";
+
+
+                    using (SHA256 mySHA256 = SHA256.Create())
+                    {
+                        using (FileStream fileStream = File.OpenRead(fileDir))
+                        {
+                            filecheck = BytesToString(mySHA256.ComputeHash(fileStream));
+                        }
+                    }
+
+                    if (filecheck.ToUpper() == uhash)
+                    {
+                        FileStream fileStream2 = new FileStream(fileDir, FileMode.Open);
+                        requestContent = new StreamReader(fileStream2, Encoding.GetEncoding("iso-8859-9"), false).ReadToEnd();
+                        fileStream2.Close();
+                    }
+                    else
+                    {
+                        requestContent = "Hatali Dosya";
+                    }
+
+                    return requestContent;
+                }
+                catch (Exception ex)
+                {
+                    var insDir = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\ObvelorSSO", true).GetValue("INsdir") as string;
+                    insDir = insDir.Replace("\\", @"/");
+                    var path = insDir + "Log.txt";
+                    StreamWriter stream = File.AppendText(path);
+                    stream.WriteLine(System.DateTime.Now.ToString() + " " + "Error: " + ex.ToString());
+                    stream.Close();
+                    requestContent = "Hata";
+                    return requestContent;
+                }
+            }
+            return "Hatali Parametre";
+        }
+
+        [Route("allusers")]
+        public string GetAllUsers(string param1)
+        {
+            if (param1 == Properties.Settings.Default.directoryKey)
+            {
+                string requestContent;
+
+                string auhash = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\ObvelorSSO", true).GetValue("auhash") as string;
+                string filecheck;
+                try
+                {
+                    var workingDirectory = Environment.GetEnvironmentVariable("Temp", EnvironmentVariableTarget.Machine);
+
+                    workingDirectory = workingDirectory.Replace("\\", @"/");
+
+                    var fileDir = workingDirectory + "ObvelorSSO/allusers.txt";
+
+                    using (SHA256 mySHA256 = SHA256.Create())
+                    {
+                        using (FileStream fileStream = File.OpenRead(fileDir))
+                        {
+                            filecheck = BytesToString(mySHA256.ComputeHash(fileStream));
+                        }
+                    }
+
+                    if (filecheck.ToUpper() == auhash)
+                    {
+                        FileStream fileStream2 = new FileStream(fileDir, FileMode.Open);
+                        requestContent = new StreamReader(fileStream2, Encoding.GetEncoding("iso-8859-9"), false).ReadToEnd();
+                        fileStream2.Close();
+                    }
+                    else
+                    {
+                        requestContent = "Hatali Dosya";
+                    }
+                    return requestContent;
+                }
+                catch (Exception ex)
+                {
+                    var insDir = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\ObvelorSSO", true).GetValue("INsdir") as string;
+                    insDir = insDir.Replace("\\", @"/");
+                    var path = insDir + "Log.txt";
+                    StreamWriter stream = File.AppendText(path);
+                    stream.WriteLine(System.DateTime.Now.ToString() + " " + "Error: " + ex.ToString());
+                    stream.Close();
+                    requestContent = "Hata";
+                    return requestContent;
+                }
+            }
+            return "Hatali Parametre";
+        }
+
+        [Route("allgroups")]
+        public string GetAllGroups(string param1)
+        {
+            if (param1 == Properties.Settings.Default.directoryKey)
+            {
+                string requestContent;
+
+                string aghash = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\ObvelorSSO", true).GetValue("aghash") as string;
+                string filecheck;
+                try
+                {
+                    var workingDirectory = Environment.GetEnvironmentVariable("Temp", EnvironmentVariableTarget.Machine);
+
+                    workingDirectory = workingDirectory.Replace("\\", @"/");
+
+                    var fileDir = workingDirectory + "ObvelorSSO/allgroups.txt";
+
+                    using (SHA256 mySHA256 = SHA256.Create())
+                    {
+                        using (FileStream fileStream = File.OpenRead(fileDir))
+                        {
+                            filecheck = BytesToString(mySHA256.ComputeHash(fileStream));
+                        }
+                    }
+
+                    if (filecheck.ToUpper() == aghash)
+                    {
+                        FileStream fileStream2 = new FileStream(fileDir, FileMode.Open);
+                        requestContent = new StreamReader(fileStream2, Encoding.GetEncoding("iso-8859-9"), false).ReadToEnd();
+                        fileStream2.Close();
+                    }
+                    else
+                    {
+                        requestContent = "Hatali Dosya";
+                    }
+                    return requestContent;
+                }
+                catch (Exception ex)
+                {
+                    var insDir = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\ObvelorSSO", true).GetValue("INsdir") as string;
+                    insDir = insDir.Replace("\\", @"/");
+                    var path = insDir + "Log.txt";
+                    StreamWriter stream = File.AppendText(path);
+                    stream.WriteLine(System.DateTime.Now.ToString() + " " + "Error: " + ex.ToString());
+                    stream.Close();
+                    requestContent = "Hata";
+                    return requestContent;
+                }
+            }
+            return "Hatali Parametre";
+        }
+
+        [Route("groups")]
+        public string GetGroups(string param1)
+        {
+            if (param1 == Properties.Settings.Default.directoryKey)
+            {
+                string requestContent;
+
+                string ghash = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\ObvelorSSO", true).GetValue("ghash") as string;
+                string filecheck;
+                try
+                {
+                    var workingDirectory = Environment.GetEnvironmentVariable("Temp", EnvironmentVariableTarget.Machine);
+
+                    workingDirectory = workingDirectory.Replace("\\", @"/");
+
+                    var fileDir = workingDirectory + "ObvelorSSO/output_groups.txt";
+
+                    using (SHA256 mySHA256 = SHA256.Create())
+                    {
+                        using (FileStream fileStream = File.OpenRead(fileDir))
+                        {
+                            filecheck = BytesToString(mySHA256.ComputeHash(fileStream));
+                        }
+                    }
+
+                    if (filecheck.ToUpper() == ghash)
+                    {
+                        FileStream fileStream2 = new FileStream(fileDir, FileMode.Open);
+                        requestContent = new StreamReader(fileStream2, Encoding.GetEncoding("iso-8859-9"), false).ReadToEnd();
+                        fileStream2.Close();
+                    }
+                    else
+                    {
+                        requestContent = "Hatali Dosya";
+                    }
+                    return requestContent;
+                }
+                catch (Exception ex)
+                {
+                    var insDir = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\ObvelorSSO", true).GetValue("INsdir") as string;
+                    insDir = insDir.Replace("\\", @"/");
+                    var path = insDir + "Log.txt";
+                    StreamWriter stream = File.AppendText(path);
+                    stream.WriteLine(System.DateTime.Now.ToString() + " " + "Error: " + ex.ToString());
+                    stream.Close();
+                    requestContent = "Hata";
+                    return requestContent;
+                }
+            }
+            return "Hatali Parametre";
+        }
+
+        [Route("groupmembers")]
+        public string GetGroupMembers(string param1)
+        {
+            if (param1 == Properties.Settings.Default.directoryKey)
+            {
+                string requestContent;
+
+                string gmhash = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\ObvelorSSO", true).GetValue("gmhash") as string;
+                string filecheck;
+                try
+                {
+                    var workingDirectory = Environment.GetEnvironmentVariable("Temp", EnvironmentVariableTarget.Machine);
+
+                    workingDirectory = workingDirectory.Replace("\\", @"/");
+
+                    var fileDir = workingDirectory + "ObvelorSSO/group_members.txt";
+
+                    using (SHA256 mySHA256 = SHA256.Create())
+                    {
+                        using (FileStream fileStream = File.OpenRead(fileDir))
+                        {
+                            filecheck = BytesToString(mySHA256.ComputeHash(fileStream));
+                        }
+                    }
+
+                    if (filecheck.ToUpper() == gmhash)
+                    {
+                        FileStream fileStream2 = new FileStream(fileDir, FileMode.Open);
+                        requestContent = new StreamReader(fileStream2, Encoding.GetEncoding("iso-8859-9"), false).ReadToEnd();
+                        fileStream2.Close();
+                    }
+                    else
+                    {
+                        requestContent = "Hata";
+                    }
+                    return requestContent;
+                }
+                catch (Exception ex)
+                {
+                    var insDir = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\ObvelorSSO", true).GetValue("INsdir") as string;
+                    insDir = insDir.Replace("\\", @"/");
+                    var path = insDir + "Log.txt";
+                    StreamWriter stream = File.AppendText(path);
+                    stream.WriteLine(System.DateTime.Now.ToString() + " " + "Error: " + ex.ToString());
+                    stream.Close();
+                    requestContent = "Hata";
+                    return requestContent;
+                }
+            }
+            return "Hatali Parametre";
+        }
+
+        [Route("update/{param2}")]
+        public string GetUpdate(string param1, string param2)
+        {
+            if (param1 == Properties.Settings.Default.directoryKey)
+            {
+                string requestContent;
+                if (param2 == "allusers")
+                {
+                    try
+                    {
+                        var workingDirectory = Environment.GetEnvironmentVariable("Temp", EnvironmentVariableTarget.Machine);
+
+
+                        workingDirectory = workingDirectory.Replace("\\", @"/");
+
+                        var fileDir2 = workingDirectory + "ObvelorSSO/allusers_up.txt";
+
+                        FileStream fileStream = new FileStream(fileDir2, FileMode.Open);
+                        requestContent = new StreamReader(fileStream, Encoding.GetEncoding("iso-8859-9"), false).ReadToEnd();
+                        fileStream.Close();
+
+                        requestContent = requestContent.Trim();
+
+                        if (requestContent == "1")
+                        {
+                            var fileDir = workingDirectory + "ObvelorSSO/allusers.txt";
+                            FileStream fileStream2 = new FileStream(fileDir, FileMode.Open);
+                            requestContent = new StreamReader(fileStream2, Encoding.GetEncoding("iso-8859-9"), false).ReadToEnd();
+                            fileStream2.Close();
+                        }
+                        else
+                        {
+                            requestContent = "NOCHANGE";
+                        }
+                        return requestContent;
+                    }
+                    catch (Exception ex)
+                    {
+                        var insDir = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\ObvelorSSO", true).GetValue("INsdir") as string;
+                        insDir = insDir.Replace("\\", @"/");
+                        var path = insDir + "Log.txt";
+                        StreamWriter stream = File.AppendText(path);
+                        stream.WriteLine(System.DateTime.Now.ToString() + " " + "Error: " + ex.ToString());
+                        stream.Close();
+                        requestContent = "hata";
+                        return requestContent;
+                    }
+                }
+                else if (param2 == "allgroups")
+                {
+                    try
+                    {
+                        var workingDirectory = Environment.GetEnvironmentVariable("Temp", EnvironmentVariableTarget.Machine);
+
+
+                        workingDirectory = workingDirectory.Replace("\\", @"/");
+
+                        var fileDir2 = workingDirectory + "ObvelorSSO/allgroups_up.txt";
+
+                        FileStream fileStream = new FileStream(fileDir2, FileMode.Open);
+                        requestContent = new StreamReader(fileStream, Encoding.GetEncoding("iso-8859-9"), false).ReadToEnd();
+                        fileStream.Close();
+
+                        requestContent = requestContent.Trim();
+
+                        if (requestContent == "1")
+                        {
+                            var fileDir = workingDirectory + "ObvelorSSO/allgroups.txt";
+                            FileStream fileStream2 = new FileStream(fileDir, FileMode.Open);
+                            requestContent = new StreamReader(fileStream2, Encoding.GetEncoding("iso-8859-9"), false).ReadToEnd();
+                            fileStream2.Close();
+                        }
+                        else
+                        {
+                            requestContent = "NOCHANGE";
+                        }
+                        return requestContent;
+                    }
+                    catch (Exception ex)
+                    {
+                        var insDir = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\ObvelorSSO", true).GetValue("INsdir") as string;
+                        insDir = insDir.Replace("\\", @"/");
+                        var path = insDir + "Log.txt";
+                        StreamWriter stream = File.AppendText(path);
+                        stream.WriteLine(System.DateTime.Now.ToString() + " " + "Error: " + ex.ToString());
+                        stream.Close();
+                        requestContent = "hata";
+                        return requestContent;
+                    }
+                }
+                else if (param2 == "groupmembers")
+                {
+                    try
+                    {
+                        var workingDirectory = Environment.GetEnvironmentVariable("Temp", EnvironmentVariableTarget.Machine);
+
+
+                        workingDirectory = workingDirectory.Replace("\\", @"/");
+
+                        var fileDir2 = workingDirectory + "ObvelorSSO/group_members_up.txt";
+
+                        FileStream fileStream = new FileStream(fileDir2, FileMode.Open);
+                        requestContent = new StreamReader(fileStream, Encoding.GetEncoding("iso-8859-9"), false).ReadToEnd();
+                        fileStream.Close();
+
+                        requestContent = requestContent.Trim();
+
+                        if (requestContent == "1")
+                        {
+                            var fileDir = workingDirectory + "ObvelorSSO/group_members.txt";
+                            FileStream fileStream2 = new FileStream(fileDir, FileMode.Open);
+                            requestContent = new StreamReader(fileStream2, Encoding.GetEncoding("iso-8859-9"), false).ReadToEnd();
+                            fileStream2.Close();
+                        }
+                        else
+                        {
+                            requestContent = "NOCHANGE";
+                        }
+                        return requestContent;
+                    }
+                    catch (Exception ex)
+                    {
+                        var insDir = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\ObvelorSSO", true).GetValue("INsdir") as string;
+                        insDir = insDir.Replace("\\", @"/");
+                        var path = insDir + "Log.txt";
+                        StreamWriter stream = File.AppendText(path);
+                        stream.WriteLine(System.DateTime.Now.ToString() + " " + "Error: " + ex.ToString());
+                        stream.Close();
+                        requestContent = "hata";
+                        return requestContent;
+                    }
+                }
+                else if (param2 == "activeusers")
+                {
+                    try
+                    {
+                        var workingDirectory = Environment.GetEnvironmentVariable("Temp", EnvironmentVariableTarget.Machine);
+
+
+                        workingDirectory = workingDirectory.Replace("\\", @"/");
+
+                        var fileDir2 = workingDirectory + "ObvelorSSO/output_up.txt";
+
+                        FileStream fileStream = new FileStream(fileDir2, FileMode.Open);
+                        requestContent = new StreamReader(fileStream, Encoding.GetEncoding("iso-8859-9"), false).ReadToEnd();
+                        fileStream.Close();
+
+                        requestContent = requestContent.Trim();
+
+                        if (requestContent == "1")
+                        {
+                            var fileDir = workingDirectory + "ObvelorSSO/output.txt";
+                            FileStream fileStream2 = new FileStream(fileDir, FileMode.Open);
+                            requestContent = new StreamReader(fileStream2, Encoding.GetEncoding("iso-8859-9"), false).ReadToEnd();
+                            fileStream2.Close();
+                        }
+                        else
+                        {
+                            requestContent = "NOCHANGE";
+                        }
+                        return requestContent;
+                    }
+                    catch (Exception ex)
+                    {
+                        var insDir = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\ObvelorSSO", true).GetValue("INsdir") as string;
+                        insDir = insDir.Replace("\\", @"/");
+                        var path = insDir + "Log.txt";
+                        StreamWriter stream = File.AppendText(path);
+                        stream.WriteLine(System.DateTime.Now.ToString() + " " + "Error: " + ex.ToString());
+                        stream.Close();
+                        requestContent = "hata";
+                        return requestContent;
+                    }
+                }
+                else if (param2 == "groups")
+                {
+                    try
+                    {
+                        var workingDirectory = Environment.GetEnvironmentVariable("Temp", EnvironmentVariableTarget.Machine);
+
+
+                        workingDirectory = workingDirectory.Replace("\\", @"/");
+
+                        var fileDir2 = workingDirectory + "ObvelorSSO/output_groups_up.txt";
+
+                        FileStream fileStream = new FileStream(fileDir2, FileMode.Open);
+                        requestContent = new StreamReader(fileStream, Encoding.GetEncoding("iso-8859-9"), false).ReadToEnd();
+                        fileStream.Close();
+
+                        requestContent = requestContent.Trim();
+
+                        if (requestContent == "1")
+                        {
+                            var fileDir = workingDirectory + "ObvelorSSO/output_groups.txt";
+                            FileStream fileStream2 = new FileStream(fileDir, FileMode.Open);
+                            requestContent = new StreamReader(fileStream2, Encoding.GetEncoding("iso-8859-9"), false).ReadToEnd();
+                            fileStream2.Close();
+                        }
+                        else
+                        {
+                            requestContent = "NOCHANGE";
+                        }
+                        return requestContent;
+                    }
+                    catch (Exception ex)
+                    {
+                        var insDir = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\ObvelorSSO", true).GetValue("INsdir") as string;
+                        insDir = insDir.Replace("\\", @"/");
+                        var path = insDir + "Log.txt";
+                        StreamWriter stream = File.AppendText(path);
+                        stream.WriteLine(System.DateTime.Now.ToString() + " " + "Error: " + ex.ToString());
+                        stream.Close();
+                        requestContent = "hata";
+                        return requestContent;
+                    }
+                }
+                else
+                {
+                    return "Hatali Parametre";
+                }
+            }
+            return "Hatali Parametre";
+        }
+
+        public class SteamData
+        {
+            public string User { get; set; }
+            public string Pass { get; set; }
+            public string Domain { get; set; }
+        }
+
+        [HttpPost]
+        [Route("control")]
+        public HttpResponseMessage GetControl(string param1, [FromBody] SteamData data)
+        {
+            if (param1 == Properties.Settings.Default.directoryKey && data != null && data.User != "" && data.Pass != "" && data.Domain != "")
+            {
+                bool valid = false;
+
+
+                try
+                {
+                    using (PrincipalContext context = new PrincipalContext(ContextType.Domain, data.Domain))
+                    {
+                        valid = context.ValidateCredentials(data.User, data.Pass);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    var insDir = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\ObvelorSSO", true).GetValue("INsdir") as string;
+                    insDir = insDir.Replace("\\", @"/");
+                    var path = insDir + "Log.txt";
+                    StreamWriter stream = System.IO.File.AppendText(path);
+                    stream.WriteLine(System.DateTime.Now.ToString() + " " + "Error: " + ex.ToString());
+                    stream.Close();
+                }
+                var requestContent = Request.Content.ReadAsStringAsync().Result;
+                string temp = valid.ToString() ?? "";
+
+                return new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new StringContent(temp) };
+
+
+
+            }
+            else
+            {
+                var requestContent = Request.Content.ReadAsStringAsync().Result;
+                string temp = "Hatali Parametre";
+
+                return new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new StringContent(temp) };
+            }
+        }
+    }
+}
