@@ -12,8 +12,6 @@ using System.DirectoryServices;
 using System.Security.Principal;
 using System.IO.Compression;
 using System.Management.Automation;
-using System.Management.Automation.Runspaces;
-using System.DirectoryServices.ActiveDirectory;
 
 
 using System.Collections.Generic;

@@ -48,8 +48,9 @@ namespace SyvoRio.API
         internal static string TempDir()
         {
             // Uses the machine-level Temp, not the service account's own value. For example,
-            // C:\Windows\Temp becomes C:/Windows/Temp/ObvelorSSO/.
-            string temp = Environment.GetEnvironmentVariable("Temp", EnvironmentVariableTarget.Machine).Replace("\\", "/");
+            // C:\Windows\Temp becomes C:/Windows/Temp/ObvelorSSO/. Where there is none (Mono on
+            // Linux), the process's temp folder.
+            string temp = (Environment.GetEnvironmentVariable("Temp", EnvironmentVariableTarget.Machine) ?? Path.GetTempPath()).Replace("\\", "/");
             return (temp.EndsWith("/") ? temp : temp + "/") + "ObvelorSSO/";
         }
 
