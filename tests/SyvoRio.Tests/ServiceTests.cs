@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Threading;
 using Xunit;
 
 namespace SyvoRio.Tests
@@ -31,6 +32,12 @@ namespace SyvoRio.Tests
                 Reply reply = Env.Send("GET", url);
                 Assert.Equal(200, reply.Status);
                 Assert.Contains("\"sam\":\"alice\"", reply.Text);
+                // The refresh scripts started with the service write the snapshot it serves.
+                const string users = "\"alice\\r\\nbob\\r\\ncarol\\r\\ndave\\r\\nerin\\r\\n\"";
+                string served = null;
+                for (int i = 0; i < 100 && served != users; i++, Thread.Sleep(100))
+                    served = Env.Send("GET", "https://127.0.0.1:" + port + "/api/allusers").Text;
+                Assert.Equal(users, served);
             }
             finally
             {
