@@ -5,9 +5,9 @@ using System.DirectoryServices;
 
 namespace System.DirectoryServices.AccountManagement
 {
-    public enum ContextType { Machine = 0, Domain = 1, ApplicationDirectory = 2 }
+    public enum ContextType { Domain = 1 }
 
-    public enum IdentityType { SamAccountName = 0, Name = 1, UserPrincipalName = 2 }
+    public enum IdentityType { SamAccountName = 0, UserPrincipalName = 2 }
 
     /// <summary>Thrown when no domain controller answers for the named domain.</summary>
     public class PrincipalServerDownException : Exception
