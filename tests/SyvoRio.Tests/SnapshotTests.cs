@@ -81,7 +81,7 @@ namespace SyvoRio.Tests
         {
             string dir = Env.Root + "slow/";
             Directory.CreateDirectory(dir + "scripts");
-            File.WriteAllText(dir + "scripts/all_users.exe", "#!/bin/sh\necho started >> " + dir + "runs.txt\nsleep 30\n");
+            File.WriteAllText(dir + "scripts/all_users.exe", "#!/bin/sh\necho started >> " + dir + "runs.txt\nexec sleep 30\n");
             Process.Start("chmod", "+x " + dir + "scripts/all_users.exe").WaitForExit();
             var service = new APIServiceTest();
             string installed = APIServiceTest.shellValue;
