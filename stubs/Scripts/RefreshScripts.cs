@@ -37,12 +37,13 @@ static class RefreshScripts
                 Write("output.txt", "output_up.txt", "uhash", string.Join("&", Sessions().Select(s => s[0] + "*" + s[1])));
                 return 0;
             case "logs_groups":
-                Dictionary<string, List<string>> users = Users(), groups = Groups().ToDictionary(g => g.Key, g => new List<string> { g.Value }, StringComparer.OrdinalIgnoreCase);
+                Dictionary<string, List<string>> users = Users();
+                Dictionary<string, string> groups = Groups().ToDictionary(g => g.Key, g => g.Value, StringComparer.OrdinalIgnoreCase);
                 Write("output_groups.txt", "output_groups_up.txt", "ghash", string.Join("&", Sessions().Select(s =>
                 {
                     List<string> memberOf;
                     users.TryGetValue(s[0], out memberOf);
-                    return s[0] + "*" + string.Join(",", (memberOf ?? new List<string>()).Where(groups.ContainsKey).Select(dn => groups[dn][0]));
+                    return s[0] + "*" + string.Join(",", (memberOf ?? new List<string>()).Where(groups.ContainsKey).Select(dn => groups[dn]));
                 })));
                 return 0;
             default:
