@@ -107,6 +107,11 @@ namespace System.Management.Automation
             }
             byte[] raw = builder.Sign(rsa);
             X509StoreManager.LocalMachine.Personal.Import(new X509Certificate(raw) { RSA = rsa });
+            return Thumbprint(raw);
+        }
+
+        static string Thumbprint(byte[] raw)
+        {
             using (SHA1 sha1 = SHA1.Create()) return BitConverter.ToString(sha1.ComputeHash(raw)).Replace("-", "");
         }
 
@@ -117,10 +122,7 @@ namespace System.Management.Automation
             string thumb = path.StartsWith(StorePrefix, StringComparison.OrdinalIgnoreCase) ? path.Substring(StorePrefix.Length) : null;
             X509Store store = X509StoreManager.LocalMachine.Personal;
             X509Certificate cert = store.Certificates.Cast<X509Certificate>().FirstOrDefault(c =>
-            {
-                using (SHA1 sha1 = SHA1.Create())
-                    return string.Equals(BitConverter.ToString(sha1.ComputeHash(c.RawData)).Replace("-", ""), thumb, StringComparison.OrdinalIgnoreCase);
-            });
+                string.Equals(Thumbprint(c.RawData), thumb, StringComparison.OrdinalIgnoreCase));
             if (cert == null)
             {
                 if (Regex.IsMatch(script, @"-ErrorAction SilentlyContinue", RegexOptions.IgnoreCase)) return;
