@@ -74,7 +74,15 @@ namespace System.Management.Automation
                 throw new NotSupportedException("the PowerShell stand-in makes RSA keys only");
             string subject = Parameter(script, "Subject", args), dnsName = Parameter(script, "DnsName", args);
             Match years = Regex.Match(script, @"-NotAfter \(Get-Date\)\.AddYears\((\d+)\)");
-            var rsa = new RSACryptoServiceProvider(int.Parse(Parameter(script, "KeyLength", args) ?? "2048"));
+            // Mono's certificate store cannot load a private key one of whose numbers starts with a
+            // zero byte (HasPrivateKey is then false), so such a key is drawn again.
+            RSACryptoServiceProvider rsa;
+            RSAParameters key;
+            do
+            {
+                rsa = new RSACryptoServiceProvider(int.Parse(Parameter(script, "KeyLength", args) ?? "2048"));
+                key = rsa.ExportParameters(true);
+            } while (new[] { key.D, key.P, key.Q, key.DP, key.DQ, key.InverseQ }.Any(n => n[0] == 0));
             var serial = new byte[16];
             using (var random = RandomNumberGenerator.Create()) random.GetBytes(serial);
             serial[0] &= 0x7F;
