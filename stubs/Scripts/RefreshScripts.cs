@@ -87,6 +87,19 @@ static class RefreshScripts
         return File.ReadAllLines(path).Select(l => l.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries)).Where(f => f.Length == 2).ToList();
     }
 
+    // Mono loads a key's file whole, and one met while another process rewrites it reads as an
+    // empty key; such a read is tried again.
+    static string StoredHash(string hashName)
+    {
+        for (int tries = 0; ; tries++)
+        {
+            using (var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+            using (var key = baseKey.OpenSubKey(@"SOFTWARE\ObvelorSSO"))
+                if (key == null || key.ValueCount > 0 || tries == 50) return key == null ? null : key.GetValue(hashName) as string;
+            Thread.Sleep(20);
+        }
+    }
+
     static void Write(string file, string flag, string hashName, string content)
     {
         string temp = (Environment.GetEnvironmentVariable("Temp", EnvironmentVariableTarget.Machine) ?? Path.GetTempPath()).Replace("\\", "/");
@@ -109,14 +122,15 @@ static class RefreshScripts
         }
         try
         {
-            using (var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
-            using (var key = baseKey.CreateSubKey(@"SOFTWARE\ObvelorSSO"))
-            {
-                bool changed = hash != key.GetValue(hashName) as string;
-                File.WriteAllBytes(dir + file, bytes);
-                File.WriteAllText(dir + flag, changed ? "1" : "0");
-                key.SetValue(hashName, hash);
-            }
+            // The service writes its own values under the same key, so the key is held open only
+            // to read the stored hash and, when it changed, to set the new one.
+            bool changed = hash != StoredHash(hashName);
+            File.WriteAllBytes(dir + file, bytes);
+            File.WriteAllText(dir + flag, changed ? "1" : "0");
+            if (changed)
+                using (var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+                using (var key = baseKey.CreateSubKey(@"SOFTWARE\ObvelorSSO"))
+                    key.SetValue(hashName, hash);
         }
         finally { File.Delete(lockFile); }
     }
