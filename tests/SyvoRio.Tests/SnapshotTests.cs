@@ -52,11 +52,13 @@ namespace SyvoRio.Tests
         }
 
         [Fact]
-        public void UpdateServesTheFileOnlyWhenItsFlagIsSet()
+        public void UpdateServesTheFileOnlyWhenItsFlagIsSetAndItsHashMatches()
         {
-            Env.Snapshot("group_members.txt", "Staff:alice", null);
+            Env.Snapshot("group_members.txt", "Staff:alice", "gmhash");
             Env.Snapshot("group_members_up.txt", "1\r\n", null);
             Assert.Equal("\"Staff:alice\"", Env.Send("GET", "api/update/groupmembers").Text);
+            Env.Snapshot("group_members.txt", "edited by hand", null);
+            Assert.Equal("\"hata\"", Env.Send("GET", "api/update/groupmembers").Text);
             Env.Snapshot("group_members_up.txt", "0", null);
             Assert.Equal("\"NOCHANGE\"", Env.Send("GET", "api/update/groupmembers").Text);
             Assert.Equal("\"Hatali Parametre\"", Env.Send("GET", "api/update/everything").Text);

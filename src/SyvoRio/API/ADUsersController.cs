@@ -111,14 +111,14 @@ namespace SyvoRio.API
         public string GetUpdate(string param1, string param2, string ip)
         {
             if (!KeyOk(param1, ip)) return "Hatali Parametre";
-            string updateFile, dataFile;
+            string updateFile, dataFile, regName;
             switch (param2)
             {
-                case "allusers": updateFile = "allusers_up.txt"; dataFile = "allusers.txt"; break;
-                case "allgroups": updateFile = "allgroups_up.txt"; dataFile = "allgroups.txt"; break;
-                case "groupmembers": updateFile = "group_members_up.txt"; dataFile = "group_members.txt"; break;
-                case "activeusers": updateFile = "output_up.txt"; dataFile = "output.txt"; break;
-                case "groups": updateFile = "output_groups_up.txt"; dataFile = "output_groups.txt"; break;
+                case "allusers": updateFile = "allusers_up.txt"; dataFile = "allusers.txt"; regName = "auhash"; break;
+                case "allgroups": updateFile = "allgroups_up.txt"; dataFile = "allgroups.txt"; regName = "aghash"; break;
+                case "groupmembers": updateFile = "group_members_up.txt"; dataFile = "group_members.txt"; regName = "gmhash"; break;
+                case "activeusers": updateFile = "output_up.txt"; dataFile = "output.txt"; regName = "uhash"; break;
+                case "groups": updateFile = "output_groups_up.txt"; dataFile = "output_groups.txt"; regName = "ghash"; break;
                 // An unknown param2 gets the same reply as a wrong key.
                 default: return "Hatali Parametre";
             }
@@ -126,9 +126,9 @@ namespace SyvoRio.API
             {
                 string dir = TempDir();
                 // The flag file must hold exactly "1" after trimming. Anything else yields
-                // NOCHANGE.
+                // NOCHANGE. The data file is served only while it matches its stored hash.
                 return Common.ReadText(dir + updateFile).Trim() == "1"
-                    ? Common.ReadText(dir + dataFile)
+                    ? ReadVerified(dataFile, regName, out _)
                     : "NOCHANGE";
             }
             catch (Exception ex)
