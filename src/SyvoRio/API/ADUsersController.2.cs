@@ -23,6 +23,23 @@ namespace SyvoRio.API
             return result;
         }
 
+        /// <summary>A value under HKLM\SOFTWARE\ObvelorSSO, read through a read-only key that is closed again.</summary>
+        static string RegValue(string name)
+        {
+            using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+            using (RegistryKey key = baseKey.OpenSubKey(@"SOFTWARE\ObvelorSSO"))
+                return key.GetValue(name) as string;
+        }
+
+        /// <summary>Throws when a snapshot file no longer matches the hash stored in the registry under regName.</summary>
+        static void CheckHash(string fileDir, string regName)
+        {
+            using (SHA256 mySHA256 = SHA256.Create())
+            using (FileStream fileStream = File.OpenRead(fileDir))
+                if (BytesToString(mySHA256.ComputeHash(fileStream)).ToUpper() != RegValue(regName))
+                    throw new InvalidDataException(fileDir + " does not match its hash " + regName);
+        }
+
         [Route("activeusers")]
         public string GetActiveUsers(string param1)
         {
@@ -30,14 +47,14 @@ namespace SyvoRio.API
             {
                 string requestContent;
 
-                string uhash = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\ObvelorSSO", true).GetValue("uhash") as string;
+                string uhash = RegValue("uhash");
                 string filecheck;
                 try
                 {
 
                     var workingDirectory = Environment.GetEnvironmentVariable("Temp", EnvironmentVariableTarget.Machine);
 
-                    workingDirectory = workingDirectory.Replace("\\", @"/");
+                    workingDirectory = workingDirectory.Replace("\\", @"/").TrimEnd('/') + "/";
 
                     var fileDir = workingDirectory + "ObvelorSSO/output.txt";
 
@@ -52,7 +69,7 @@ namespace SyvoRio.API
 
                     if (filecheck.ToUpper() == uhash)
                     {
-                        FileStream fileStream2 = new FileStream(fileDir, FileMode.Open);
+                        FileStream fileStream2 = File.OpenRead(fileDir);
                         requestContent = new StreamReader(fileStream2, Encoding.GetEncoding("iso-8859-9"), false).ReadToEnd();
                         fileStream2.Close();
                     }
@@ -65,7 +82,7 @@ namespace SyvoRio.API
                 }
                 catch (Exception ex)
                 {
-                    var insDir = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\ObvelorSSO", true).GetValue("INsdir") as string;
+                    var insDir = RegValue("INsdir");
                     insDir = insDir.Replace("\\", @"/");
                     var path = insDir + "Log.txt";
                     StreamWriter stream = File.AppendText(path);
@@ -85,13 +102,13 @@ namespace SyvoRio.API
             {
                 string requestContent;
 
-                string auhash = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\ObvelorSSO", true).GetValue("auhash") as string;
+                string auhash = RegValue("auhash");
                 string filecheck;
                 try
                 {
                     var workingDirectory = Environment.GetEnvironmentVariable("Temp", EnvironmentVariableTarget.Machine);
 
-                    workingDirectory = workingDirectory.Replace("\\", @"/");
+                    workingDirectory = workingDirectory.Replace("\\", @"/").TrimEnd('/') + "/";
 
                     var fileDir = workingDirectory + "ObvelorSSO/allusers.txt";
 
@@ -105,7 +122,7 @@ namespace SyvoRio.API
 
                     if (filecheck.ToUpper() == auhash)
                     {
-                        FileStream fileStream2 = new FileStream(fileDir, FileMode.Open);
+                        FileStream fileStream2 = File.OpenRead(fileDir);
                         requestContent = new StreamReader(fileStream2, Encoding.GetEncoding("iso-8859-9"), false).ReadToEnd();
                         fileStream2.Close();
                     }
@@ -117,7 +134,7 @@ namespace SyvoRio.API
                 }
                 catch (Exception ex)
                 {
-                    var insDir = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\ObvelorSSO", true).GetValue("INsdir") as string;
+                    var insDir = RegValue("INsdir");
                     insDir = insDir.Replace("\\", @"/");
                     var path = insDir + "Log.txt";
                     StreamWriter stream = File.AppendText(path);
@@ -137,13 +154,13 @@ namespace SyvoRio.API
             {
                 string requestContent;
 
-                string aghash = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\ObvelorSSO", true).GetValue("aghash") as string;
+                string aghash = RegValue("aghash");
                 string filecheck;
                 try
                 {
                     var workingDirectory = Environment.GetEnvironmentVariable("Temp", EnvironmentVariableTarget.Machine);
 
-                    workingDirectory = workingDirectory.Replace("\\", @"/");
+                    workingDirectory = workingDirectory.Replace("\\", @"/").TrimEnd('/') + "/";
 
                     var fileDir = workingDirectory + "ObvelorSSO/allgroups.txt";
 
@@ -157,7 +174,7 @@ namespace SyvoRio.API
 
                     if (filecheck.ToUpper() == aghash)
                     {
-                        FileStream fileStream2 = new FileStream(fileDir, FileMode.Open);
+                        FileStream fileStream2 = File.OpenRead(fileDir);
                         requestContent = new StreamReader(fileStream2, Encoding.GetEncoding("iso-8859-9"), false).ReadToEnd();
                         fileStream2.Close();
                     }
@@ -169,7 +186,7 @@ namespace SyvoRio.API
                 }
                 catch (Exception ex)
                 {
-                    var insDir = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\ObvelorSSO", true).GetValue("INsdir") as string;
+                    var insDir = RegValue("INsdir");
                     insDir = insDir.Replace("\\", @"/");
                     var path = insDir + "Log.txt";
                     StreamWriter stream = File.AppendText(path);
@@ -189,13 +206,13 @@ namespace SyvoRio.API
             {
                 string requestContent;
 
-                string ghash = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\ObvelorSSO", true).GetValue("ghash") as string;
+                string ghash = RegValue("ghash");
                 string filecheck;
                 try
                 {
                     var workingDirectory = Environment.GetEnvironmentVariable("Temp", EnvironmentVariableTarget.Machine);
 
-                    workingDirectory = workingDirectory.Replace("\\", @"/");
+                    workingDirectory = workingDirectory.Replace("\\", @"/").TrimEnd('/') + "/";
 
                     var fileDir = workingDirectory + "ObvelorSSO/output_groups.txt";
 
@@ -209,7 +226,7 @@ namespace SyvoRio.API
 
                     if (filecheck.ToUpper() == ghash)
                     {
-                        FileStream fileStream2 = new FileStream(fileDir, FileMode.Open);
+                        FileStream fileStream2 = File.OpenRead(fileDir);
                         requestContent = new StreamReader(fileStream2, Encoding.GetEncoding("iso-8859-9"), false).ReadToEnd();
                         fileStream2.Close();
                     }
@@ -221,7 +238,7 @@ namespace SyvoRio.API
                 }
                 catch (Exception ex)
                 {
-                    var insDir = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\ObvelorSSO", true).GetValue("INsdir") as string;
+                    var insDir = RegValue("INsdir");
                     insDir = insDir.Replace("\\", @"/");
                     var path = insDir + "Log.txt";
                     StreamWriter stream = File.AppendText(path);
@@ -241,13 +258,13 @@ namespace SyvoRio.API
             {
                 string requestContent;
 
-                string gmhash = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\ObvelorSSO", true).GetValue("gmhash") as string;
+                string gmhash = RegValue("gmhash");
                 string filecheck;
                 try
                 {
                     var workingDirectory = Environment.GetEnvironmentVariable("Temp", EnvironmentVariableTarget.Machine);
 
-                    workingDirectory = workingDirectory.Replace("\\", @"/");
+                    workingDirectory = workingDirectory.Replace("\\", @"/").TrimEnd('/') + "/";
 
                     var fileDir = workingDirectory + "ObvelorSSO/group_members.txt";
 
@@ -261,7 +278,7 @@ namespace SyvoRio.API
 
                     if (filecheck.ToUpper() == gmhash)
                     {
-                        FileStream fileStream2 = new FileStream(fileDir, FileMode.Open);
+                        FileStream fileStream2 = File.OpenRead(fileDir);
                         requestContent = new StreamReader(fileStream2, Encoding.GetEncoding("iso-8859-9"), false).ReadToEnd();
                         fileStream2.Close();
                     }
@@ -273,7 +290,7 @@ namespace SyvoRio.API
                 }
                 catch (Exception ex)
                 {
-                    var insDir = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\ObvelorSSO", true).GetValue("INsdir") as string;
+                    var insDir = RegValue("INsdir");
                     insDir = insDir.Replace("\\", @"/");
                     var path = insDir + "Log.txt";
                     StreamWriter stream = File.AppendText(path);
@@ -299,11 +316,11 @@ namespace SyvoRio.API
                         var workingDirectory = Environment.GetEnvironmentVariable("Temp", EnvironmentVariableTarget.Machine);
 
 
-                        workingDirectory = workingDirectory.Replace("\\", @"/");
+                        workingDirectory = workingDirectory.Replace("\\", @"/").TrimEnd('/') + "/";
 
                         var fileDir2 = workingDirectory + "ObvelorSSO/allusers_up.txt";
 
-                        FileStream fileStream = new FileStream(fileDir2, FileMode.Open);
+                        FileStream fileStream = File.OpenRead(fileDir2);
                         requestContent = new StreamReader(fileStream, Encoding.GetEncoding("iso-8859-9"), false).ReadToEnd();
                         fileStream.Close();
 
@@ -312,7 +329,8 @@ namespace SyvoRio.API
                         if (requestContent == "1")
                         {
                             var fileDir = workingDirectory + "ObvelorSSO/allusers.txt";
-                            FileStream fileStream2 = new FileStream(fileDir, FileMode.Open);
+                            CheckHash(fileDir, "auhash");
+                            FileStream fileStream2 = File.OpenRead(fileDir);
                             requestContent = new StreamReader(fileStream2, Encoding.GetEncoding("iso-8859-9"), false).ReadToEnd();
                             fileStream2.Close();
                         }
@@ -324,7 +342,7 @@ namespace SyvoRio.API
                     }
                     catch (Exception ex)
                     {
-                        var insDir = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\ObvelorSSO", true).GetValue("INsdir") as string;
+                        var insDir = RegValue("INsdir");
                         insDir = insDir.Replace("\\", @"/");
                         var path = insDir + "Log.txt";
                         StreamWriter stream = File.AppendText(path);
@@ -341,11 +359,11 @@ namespace SyvoRio.API
                         var workingDirectory = Environment.GetEnvironmentVariable("Temp", EnvironmentVariableTarget.Machine);
 
 
-                        workingDirectory = workingDirectory.Replace("\\", @"/");
+                        workingDirectory = workingDirectory.Replace("\\", @"/").TrimEnd('/') + "/";
 
                         var fileDir2 = workingDirectory + "ObvelorSSO/allgroups_up.txt";
 
-                        FileStream fileStream = new FileStream(fileDir2, FileMode.Open);
+                        FileStream fileStream = File.OpenRead(fileDir2);
                         requestContent = new StreamReader(fileStream, Encoding.GetEncoding("iso-8859-9"), false).ReadToEnd();
                         fileStream.Close();
 
@@ -354,7 +372,8 @@ namespace SyvoRio.API
                         if (requestContent == "1")
                         {
                             var fileDir = workingDirectory + "ObvelorSSO/allgroups.txt";
-                            FileStream fileStream2 = new FileStream(fileDir, FileMode.Open);
+                            CheckHash(fileDir, "aghash");
+                            FileStream fileStream2 = File.OpenRead(fileDir);
                             requestContent = new StreamReader(fileStream2, Encoding.GetEncoding("iso-8859-9"), false).ReadToEnd();
                             fileStream2.Close();
                         }
@@ -366,7 +385,7 @@ namespace SyvoRio.API
                     }
                     catch (Exception ex)
                     {
-                        var insDir = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\ObvelorSSO", true).GetValue("INsdir") as string;
+                        var insDir = RegValue("INsdir");
                         insDir = insDir.Replace("\\", @"/");
                         var path = insDir + "Log.txt";
                         StreamWriter stream = File.AppendText(path);
@@ -383,11 +402,11 @@ namespace SyvoRio.API
                         var workingDirectory = Environment.GetEnvironmentVariable("Temp", EnvironmentVariableTarget.Machine);
 
 
-                        workingDirectory = workingDirectory.Replace("\\", @"/");
+                        workingDirectory = workingDirectory.Replace("\\", @"/").TrimEnd('/') + "/";
 
                         var fileDir2 = workingDirectory + "ObvelorSSO/group_members_up.txt";
 
-                        FileStream fileStream = new FileStream(fileDir2, FileMode.Open);
+                        FileStream fileStream = File.OpenRead(fileDir2);
                         requestContent = new StreamReader(fileStream, Encoding.GetEncoding("iso-8859-9"), false).ReadToEnd();
                         fileStream.Close();
 
@@ -396,7 +415,8 @@ namespace SyvoRio.API
                         if (requestContent == "1")
                         {
                             var fileDir = workingDirectory + "ObvelorSSO/group_members.txt";
-                            FileStream fileStream2 = new FileStream(fileDir, FileMode.Open);
+                            CheckHash(fileDir, "gmhash");
+                            FileStream fileStream2 = File.OpenRead(fileDir);
                             requestContent = new StreamReader(fileStream2, Encoding.GetEncoding("iso-8859-9"), false).ReadToEnd();
                             fileStream2.Close();
                         }
@@ -408,7 +428,7 @@ namespace SyvoRio.API
                     }
                     catch (Exception ex)
                     {
-                        var insDir = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\ObvelorSSO", true).GetValue("INsdir") as string;
+                        var insDir = RegValue("INsdir");
                         insDir = insDir.Replace("\\", @"/");
                         var path = insDir + "Log.txt";
                         StreamWriter stream = File.AppendText(path);
@@ -425,11 +445,11 @@ namespace SyvoRio.API
                         var workingDirectory = Environment.GetEnvironmentVariable("Temp", EnvironmentVariableTarget.Machine);
 
 
-                        workingDirectory = workingDirectory.Replace("\\", @"/");
+                        workingDirectory = workingDirectory.Replace("\\", @"/").TrimEnd('/') + "/";
 
                         var fileDir2 = workingDirectory + "ObvelorSSO/output_up.txt";
 
-                        FileStream fileStream = new FileStream(fileDir2, FileMode.Open);
+                        FileStream fileStream = File.OpenRead(fileDir2);
                         requestContent = new StreamReader(fileStream, Encoding.GetEncoding("iso-8859-9"), false).ReadToEnd();
                         fileStream.Close();
 
@@ -438,7 +458,8 @@ namespace SyvoRio.API
                         if (requestContent == "1")
                         {
                             var fileDir = workingDirectory + "ObvelorSSO/output.txt";
-                            FileStream fileStream2 = new FileStream(fileDir, FileMode.Open);
+                            CheckHash(fileDir, "uhash");
+                            FileStream fileStream2 = File.OpenRead(fileDir);
                             requestContent = new StreamReader(fileStream2, Encoding.GetEncoding("iso-8859-9"), false).ReadToEnd();
                             fileStream2.Close();
                         }
@@ -450,7 +471,7 @@ namespace SyvoRio.API
                     }
                     catch (Exception ex)
                     {
-                        var insDir = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\ObvelorSSO", true).GetValue("INsdir") as string;
+                        var insDir = RegValue("INsdir");
                         insDir = insDir.Replace("\\", @"/");
                         var path = insDir + "Log.txt";
                         StreamWriter stream = File.AppendText(path);
@@ -467,11 +488,11 @@ namespace SyvoRio.API
                         var workingDirectory = Environment.GetEnvironmentVariable("Temp", EnvironmentVariableTarget.Machine);
 
 
-                        workingDirectory = workingDirectory.Replace("\\", @"/");
+                        workingDirectory = workingDirectory.Replace("\\", @"/").TrimEnd('/') + "/";
 
                         var fileDir2 = workingDirectory + "ObvelorSSO/output_groups_up.txt";
 
-                        FileStream fileStream = new FileStream(fileDir2, FileMode.Open);
+                        FileStream fileStream = File.OpenRead(fileDir2);
                         requestContent = new StreamReader(fileStream, Encoding.GetEncoding("iso-8859-9"), false).ReadToEnd();
                         fileStream.Close();
 
@@ -480,7 +501,8 @@ namespace SyvoRio.API
                         if (requestContent == "1")
                         {
                             var fileDir = workingDirectory + "ObvelorSSO/output_groups.txt";
-                            FileStream fileStream2 = new FileStream(fileDir, FileMode.Open);
+                            CheckHash(fileDir, "ghash");
+                            FileStream fileStream2 = File.OpenRead(fileDir);
                             requestContent = new StreamReader(fileStream2, Encoding.GetEncoding("iso-8859-9"), false).ReadToEnd();
                             fileStream2.Close();
                         }
@@ -492,7 +514,7 @@ namespace SyvoRio.API
                     }
                     catch (Exception ex)
                     {
-                        var insDir = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\ObvelorSSO", true).GetValue("INsdir") as string;
+                        var insDir = RegValue("INsdir");
                         insDir = insDir.Replace("\\", @"/");
                         var path = insDir + "Log.txt";
                         StreamWriter stream = File.AppendText(path);
@@ -521,7 +543,7 @@ namespace SyvoRio.API
         [Route("control")]
         public HttpResponseMessage GetControl(string param1, [FromBody] SteamData data)
         {
-            if (param1 == Properties.Settings.Default.directoryKey && data != null && data.User != "" && data.Pass != "" && data.Domain != "")
+            if (param1 == Properties.Settings.Default.directoryKey && data != null && !string.IsNullOrEmpty(data.User) && !string.IsNullOrEmpty(data.Pass) && data.Domain != "")
             {
                 bool valid = false;
 
@@ -535,7 +557,7 @@ namespace SyvoRio.API
                 }
                 catch (Exception ex)
                 {
-                    var insDir = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\ObvelorSSO", true).GetValue("INsdir") as string;
+                    var insDir = RegValue("INsdir");
                     insDir = insDir.Replace("\\", @"/");
                     var path = insDir + "Log.txt";
                     StreamWriter stream = System.IO.File.AppendText(path);
