@@ -43,22 +43,25 @@ namespace BribeDor.Service
         // Any failure while removing the temp folder is swallowed so it cannot abort the
         // uninstall.
         try {
-            PowerShell powerShellInstance = PowerShell.Create();
-            // This reads the machine-level Temp variable rather than the installing user's,
-            // because the service runs as LocalSystem.
-            powerShellInstance.AddScript("$dir_http = [Environment]::GetEnvironmentVariable('Temp', 'Machine')");
-            powerShellInstance.AddScript("if ((Test-Path -LiteralPath $dir_http\\ObvelorSSO)) { Remove-Item $dir_http\\ObvelorSSO -Recurse }");
-            powerShellInstance.Invoke();
+            using (PowerShell powerShellInstance = PowerShell.Create())
+            {
+                // This reads the machine-level Temp variable rather than the installing user's,
+                // because the service runs as LocalSystem.
+                powerShellInstance.AddScript("$dir_http = [Environment]::GetEnvironmentVariable('Temp', 'Machine')");
+                powerShellInstance.AddScript("if ((Test-Path -LiteralPath $dir_http\\ObvelorSSO)) { Remove-Item $dir_http\\ObvelorSSO -Recurse }");
+                powerShellInstance.Invoke();
+            }
         } catch {}
     }
 
     private void serviceProcessInstaller1_AfterUninstall(object sender, InstallEventArgs e)
     {
-        PowerShell powerShellInstance = PowerShell.Create();
-
-        powerShellInstance.AddScript("if(Get-Item HKLM:\\SOFTWARE\\ObvelorSSO) { Remove-Item -Path 'HKLM:\\SOFTWARE\\ObvelorSSO' -Force }");
-        powerShellInstance.AddScript("if(Get-NetFirewallRule -DisplayName 'ObvelorSSO') { Remove-NetFirewallRule -DisplayName 'ObvelorSSO' }");
-        powerShellInstance.Invoke();
+        using (PowerShell powerShellInstance = PowerShell.Create())
+        {
+            powerShellInstance.AddScript("if(Get-Item HKLM:\\SOFTWARE\\ObvelorSSO) { Remove-Item -Path 'HKLM:\\SOFTWARE\\ObvelorSSO' -Force }");
+            powerShellInstance.AddScript("if(Get-NetFirewallRule -DisplayName 'ObvelorSSO') { Remove-NetFirewallRule -DisplayName 'ObvelorSSO' }");
+            powerShellInstance.Invoke();
+        }
     }
 }
 }
