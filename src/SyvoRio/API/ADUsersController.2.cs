@@ -23,21 +23,11 @@ namespace SyvoRio.API
             return result;
         }
 
-        /// <summary>A value under HKLM\SOFTWARE\ObvelorSSO, read through a read-only key that is closed again.</summary>
-        static string RegValue(string name)
-        {
-            using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
-            using (RegistryKey key = baseKey.OpenSubKey(@"SOFTWARE\ObvelorSSO"))
-                return key.GetValue(name) as string;
-        }
-
         /// <summary>Throws when a snapshot file no longer matches the hash stored in the registry under regName.</summary>
         static void CheckHash(string fileDir, string regName)
         {
-            using (SHA256 mySHA256 = SHA256.Create())
-            using (FileStream fileStream = File.OpenRead(fileDir))
-                if (BytesToString(mySHA256.ComputeHash(fileStream)).ToUpper() != RegValue(regName))
-                    throw new InvalidDataException(fileDir + " does not match its hash " + regName);
+            if (Common.Sha256Hex(fileDir).ToUpper() != Common.RegValue(regName))
+                throw new InvalidDataException(fileDir + " does not match its hash " + regName);
         }
 
         [Route("activeusers")]
@@ -47,7 +37,7 @@ namespace SyvoRio.API
             {
                 string requestContent;
 
-                string uhash = RegValue("uhash");
+                string uhash = Common.RegValue("uhash");
                 string filecheck;
                 try
                 {
@@ -82,7 +72,7 @@ namespace SyvoRio.API
                 }
                 catch (Exception ex)
                 {
-                    var insDir = RegValue("INsdir");
+                    var insDir = Common.RegValue("INsdir");
                     insDir = insDir.Replace("\\", @"/");
                     var path = insDir + "Log.txt";
                     StreamWriter stream = File.AppendText(path);
@@ -102,7 +92,7 @@ namespace SyvoRio.API
             {
                 string requestContent;
 
-                string auhash = RegValue("auhash");
+                string auhash = Common.RegValue("auhash");
                 string filecheck;
                 try
                 {
@@ -134,7 +124,7 @@ namespace SyvoRio.API
                 }
                 catch (Exception ex)
                 {
-                    var insDir = RegValue("INsdir");
+                    var insDir = Common.RegValue("INsdir");
                     insDir = insDir.Replace("\\", @"/");
                     var path = insDir + "Log.txt";
                     StreamWriter stream = File.AppendText(path);
@@ -154,7 +144,7 @@ namespace SyvoRio.API
             {
                 string requestContent;
 
-                string aghash = RegValue("aghash");
+                string aghash = Common.RegValue("aghash");
                 string filecheck;
                 try
                 {
@@ -186,7 +176,7 @@ namespace SyvoRio.API
                 }
                 catch (Exception ex)
                 {
-                    var insDir = RegValue("INsdir");
+                    var insDir = Common.RegValue("INsdir");
                     insDir = insDir.Replace("\\", @"/");
                     var path = insDir + "Log.txt";
                     StreamWriter stream = File.AppendText(path);
@@ -206,7 +196,7 @@ namespace SyvoRio.API
             {
                 string requestContent;
 
-                string ghash = RegValue("ghash");
+                string ghash = Common.RegValue("ghash");
                 string filecheck;
                 try
                 {
@@ -238,7 +228,7 @@ namespace SyvoRio.API
                 }
                 catch (Exception ex)
                 {
-                    var insDir = RegValue("INsdir");
+                    var insDir = Common.RegValue("INsdir");
                     insDir = insDir.Replace("\\", @"/");
                     var path = insDir + "Log.txt";
                     StreamWriter stream = File.AppendText(path);
@@ -258,7 +248,7 @@ namespace SyvoRio.API
             {
                 string requestContent;
 
-                string gmhash = RegValue("gmhash");
+                string gmhash = Common.RegValue("gmhash");
                 string filecheck;
                 try
                 {
@@ -290,7 +280,7 @@ namespace SyvoRio.API
                 }
                 catch (Exception ex)
                 {
-                    var insDir = RegValue("INsdir");
+                    var insDir = Common.RegValue("INsdir");
                     insDir = insDir.Replace("\\", @"/");
                     var path = insDir + "Log.txt";
                     StreamWriter stream = File.AppendText(path);
@@ -342,7 +332,7 @@ namespace SyvoRio.API
                     }
                     catch (Exception ex)
                     {
-                        var insDir = RegValue("INsdir");
+                        var insDir = Common.RegValue("INsdir");
                         insDir = insDir.Replace("\\", @"/");
                         var path = insDir + "Log.txt";
                         StreamWriter stream = File.AppendText(path);
@@ -385,7 +375,7 @@ namespace SyvoRio.API
                     }
                     catch (Exception ex)
                     {
-                        var insDir = RegValue("INsdir");
+                        var insDir = Common.RegValue("INsdir");
                         insDir = insDir.Replace("\\", @"/");
                         var path = insDir + "Log.txt";
                         StreamWriter stream = File.AppendText(path);
@@ -428,7 +418,7 @@ namespace SyvoRio.API
                     }
                     catch (Exception ex)
                     {
-                        var insDir = RegValue("INsdir");
+                        var insDir = Common.RegValue("INsdir");
                         insDir = insDir.Replace("\\", @"/");
                         var path = insDir + "Log.txt";
                         StreamWriter stream = File.AppendText(path);
@@ -471,7 +461,7 @@ namespace SyvoRio.API
                     }
                     catch (Exception ex)
                     {
-                        var insDir = RegValue("INsdir");
+                        var insDir = Common.RegValue("INsdir");
                         insDir = insDir.Replace("\\", @"/");
                         var path = insDir + "Log.txt";
                         StreamWriter stream = File.AppendText(path);
@@ -514,7 +504,7 @@ namespace SyvoRio.API
                     }
                     catch (Exception ex)
                     {
-                        var insDir = RegValue("INsdir");
+                        var insDir = Common.RegValue("INsdir");
                         insDir = insDir.Replace("\\", @"/");
                         var path = insDir + "Log.txt";
                         StreamWriter stream = File.AppendText(path);
@@ -557,7 +547,7 @@ namespace SyvoRio.API
                 }
                 catch (Exception ex)
                 {
-                    var insDir = RegValue("INsdir");
+                    var insDir = Common.RegValue("INsdir");
                     insDir = insDir.Replace("\\", @"/");
                     var path = insDir + "Log.txt";
                     StreamWriter stream = System.IO.File.AppendText(path);
