@@ -27,7 +27,7 @@ namespace SyvoRio
         public string baseAddress = "https://localhost:9000/";
         private int _port = 9000;
         private System.Timers.Timer Timer1;
-        public static string shellValue;
+        public static string installDir;
         public static string port;
         public static string ip;
         private IDisposable _server;
@@ -38,14 +38,14 @@ namespace SyvoRio
         {
             InitializeComponent();
         }
-    public void RegisterS()
+    public void ReadInstallDir()
     {
-            shellValue = Common.InstallDir();
+            installDir = Common.InstallDir();
         }
 
         private static string ReadParam(string name)
         {
-            return Common.ReadText(shellValue + "parameter/" + name).Trim();
+            return Common.ReadText(installDir + "parameter/" + name).Trim();
         }
 
         /// <summary>
@@ -53,7 +53,7 @@ namespace SyvoRio
         /// localhost. A port that fails to parse is logged, and _port stays 9000 with the address
         /// already built from ip.
         /// </summary>
-        public void Scp1()
+        public void ReadAddress()
         {
             try {
                 ip = ReadParam("ip.txt");
@@ -93,7 +93,7 @@ namespace SyvoRio
                 }
                 // Process.Start can return null. The null check above then treats the entry as
                 // absent on the next run.
-                _running[exe] = System.Diagnostics.Process.Start(new ProcessStartInfo(shellValue + "scripts/" + exe));
+                _running[exe] = System.Diagnostics.Process.Start(new ProcessStartInfo(installDir + "scripts/" + exe));
             }
             catch (Exception e) { Common.Log(errorLabel + e); }
         }
@@ -114,8 +114,8 @@ namespace SyvoRio
 
         protected override void OnStart(string[] args)
         {
-            RegisterS();
-            Scp1();
+            ReadInstallDir();
+            ReadAddress();
             ScriptAllRun();
 
             System.IO.Directory.CreateDirectory(SyvoRio.API.ADUsersController.TempDir());

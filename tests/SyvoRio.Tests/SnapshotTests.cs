@@ -86,8 +86,8 @@ namespace SyvoRio.Tests
             File.WriteAllText(dir + "scripts/all_users.exe", "#!/bin/sh\necho started >> " + dir + "runs.txt\nexec sleep 30\n");
             Process.Start("chmod", "+x " + dir + "scripts/all_users.exe").WaitForExit();
             var service = new APIServiceTest();
-            string installed = APIServiceTest.shellValue;
-            APIServiceTest.shellValue = dir;
+            string installed = APIServiceTest.installDir;
+            APIServiceTest.installDir = dir;
             var running = (Dictionary<string, Process>)typeof(APIServiceTest).GetField("_running", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(service);
             try
             {
@@ -100,7 +100,7 @@ namespace SyvoRio.Tests
             }
             finally
             {
-                APIServiceTest.shellValue = installed;
+                APIServiceTest.installDir = installed;
                 running["all_users.exe"].Kill();
             }
         }
