@@ -13,7 +13,7 @@ using System.Text;
 
 namespace SyvoRio.API
 {
-    [RoutePrefix("api/{param1}")]
+    [RoutePrefix("api/{key}")]
     public class ADUsersController : ApiController
     {
         public static string BytesToString(byte[] bytes)
@@ -31,9 +31,9 @@ namespace SyvoRio.API
         }
 
         [Route("activeusers")]
-        public string GetActiveUsers(string param1)
+        public string GetActiveUsers(string key)
         {
-            if (param1 == Properties.Settings.Default.directoryKey)
+            if (key == Properties.Settings.Default.directoryKey)
             {
                 string requestContent;
 
@@ -86,9 +86,9 @@ namespace SyvoRio.API
         }
 
         [Route("allusers")]
-        public string GetAllUsers(string param1)
+        public string GetAllUsers(string key)
         {
-            if (param1 == Properties.Settings.Default.directoryKey)
+            if (key == Properties.Settings.Default.directoryKey)
             {
                 string requestContent;
 
@@ -138,9 +138,9 @@ namespace SyvoRio.API
         }
 
         [Route("allgroups")]
-        public string GetAllGroups(string param1)
+        public string GetAllGroups(string key)
         {
-            if (param1 == Properties.Settings.Default.directoryKey)
+            if (key == Properties.Settings.Default.directoryKey)
             {
                 string requestContent;
 
@@ -190,9 +190,9 @@ namespace SyvoRio.API
         }
 
         [Route("groups")]
-        public string GetGroups(string param1)
+        public string GetGroups(string key)
         {
-            if (param1 == Properties.Settings.Default.directoryKey)
+            if (key == Properties.Settings.Default.directoryKey)
             {
                 string requestContent;
 
@@ -242,9 +242,9 @@ namespace SyvoRio.API
         }
 
         [Route("groupmembers")]
-        public string GetGroupMembers(string param1)
+        public string GetGroupMembers(string key)
         {
-            if (param1 == Properties.Settings.Default.directoryKey)
+            if (key == Properties.Settings.Default.directoryKey)
             {
                 string requestContent;
 
@@ -293,13 +293,13 @@ namespace SyvoRio.API
             return "Hatali Parametre";
         }
 
-        [Route("update/{param2}")]
-        public string GetUpdate(string param1, string param2)
+        [Route("update/{name}")]
+        public string GetUpdate(string key, string name)
         {
-            if (param1 == Properties.Settings.Default.directoryKey)
+            if (key == Properties.Settings.Default.directoryKey)
             {
                 string requestContent;
-                if (param2 == "allusers")
+                if (name == "allusers")
                 {
                     try
                     {
@@ -342,7 +342,7 @@ namespace SyvoRio.API
                         return requestContent;
                     }
                 }
-                else if (param2 == "allgroups")
+                else if (name == "allgroups")
                 {
                     try
                     {
@@ -385,7 +385,7 @@ namespace SyvoRio.API
                         return requestContent;
                     }
                 }
-                else if (param2 == "groupmembers")
+                else if (name == "groupmembers")
                 {
                     try
                     {
@@ -428,7 +428,7 @@ namespace SyvoRio.API
                         return requestContent;
                     }
                 }
-                else if (param2 == "activeusers")
+                else if (name == "activeusers")
                 {
                     try
                     {
@@ -471,7 +471,7 @@ namespace SyvoRio.API
                         return requestContent;
                     }
                 }
-                else if (param2 == "groups")
+                else if (name == "groups")
                 {
                     try
                     {
@@ -531,9 +531,9 @@ namespace SyvoRio.API
 
         [HttpPost]
         [Route("control")]
-        public HttpResponseMessage GetControl(string param1, [FromBody] SteamData data)
+        public HttpResponseMessage GetControl(string key, [FromBody] SteamData data)
         {
-            if (param1 == Properties.Settings.Default.directoryKey && data != null && !string.IsNullOrEmpty(data.User) && !string.IsNullOrEmpty(data.Pass) && data.Domain != "")
+            if (key == Properties.Settings.Default.directoryKey && data != null && !string.IsNullOrEmpty(data.User) && !string.IsNullOrEmpty(data.Pass) && data.Domain != "")
             {
                 bool valid = false;
 

@@ -24,9 +24,9 @@ namespace SyvoRio.API
         /// An empty ip skips throttling. A blocked address is refused even with the right key. Only
         /// wrong keys are counted.
         /// </summary>
-        internal static bool KeyOk(string param1, string ip)
+        internal static bool KeyOk(string key, string ip)
         {
-            bool ok = Common.KeyEquals(Properties.Settings.Default.directoryKey, param1);
+            bool ok = Common.KeyEquals(Properties.Settings.Default.directoryKey, key);
             if (ip == "") return ok;   // local engine/test, not a client
             if (KeyFailures.IsBlocked(ip, DateTime.UtcNow)) return false;
             if (ok) return true;
@@ -56,10 +56,10 @@ namespace SyvoRio.API
 
         /// <summary>Returns a snapshot file only when it still matches the hash stored
         /// in the registry under <paramref name="regName"/>.</summary>
-        private static string ServeHashed(string param1, string ip, string file, string regName, string mismatchReply)
+        private static string ServeHashed(string key, string ip, string file, string regName, string mismatchReply)
         {
             // The key is checked before any file is touched.
-            if (!KeyOk(param1, ip)) return "Hatali Parametre";
+            if (!KeyOk(key, ip)) return "Hatali Parametre";
             try
             {
                 string path = TempDir() + file;
@@ -76,50 +76,45 @@ namespace SyvoRio.API
             }
         }
 
-        // ?param1 KEY
-        public string GetActiveUsers(string param1, string ip)
+        public string GetActiveUsers(string key, string ip)
         {
-            return ServeHashed(param1, ip, "output.txt", "uhash", "Hatali Dosya");
+            return ServeHashed(key, ip, "output.txt", "uhash", "Hatali Dosya");
         }
 
-        // ?param1 KEY
-        public string GetAllUsers(string param1, string ip)
+        public string GetAllUsers(string key, string ip)
         {
-            return ServeHashed(param1, ip, "allusers.txt", "auhash", "Hatali Dosya");
+            return ServeHashed(key, ip, "allusers.txt", "auhash", "Hatali Dosya");
         }
 
-        // ?param1 KEY
-        public string GetAllGroups(string param1, string ip)
+        public string GetAllGroups(string key, string ip)
         {
-            return ServeHashed(param1, ip, "allgroups.txt", "aghash", "Hatali Dosya");
+            return ServeHashed(key, ip, "allgroups.txt", "aghash", "Hatali Dosya");
         }
 
-        // ?param1 KEY
-        public string GetGroups(string param1, string ip)
+        public string GetGroups(string key, string ip)
         {
-            return ServeHashed(param1, ip, "output_groups.txt", "ghash", "Hatali Dosya");
+            return ServeHashed(key, ip, "output_groups.txt", "ghash", "Hatali Dosya");
         }
 
-        // ?param1 KEY
-        public string GetGroupMembers(string param1, string ip)
+        public string GetGroupMembers(string key, string ip)
         {
             // On a mismatch this endpoint gives the same reply as an exception.
-            return ServeHashed(param1, ip, "group_members.txt", "gmhash", "Hata");
+            return ServeHashed(key, ip, "group_members.txt", "gmhash", "Hata");
         }
 
-        // ?param1 KEY&param2 : activeusers | allusers | allgroups | groups | groupmembers
-        public string GetUpdate(string param1, string param2, string ip)
+        // name: activeusers | allusers | allgroups | groups | groupmembers
+        public string GetUpdate(string key, string name, string ip)
         {
-            if (!KeyOk(param1, ip)) return "Hatali Parametre";
+            if (!KeyOk(key, ip)) return "Hatali Parametre";
             string updateFile, dataFile, regName;
-            switch (param2)
+            switch (name)
             {
                 case "allusers": updateFile = "allusers_up.txt"; dataFile = "allusers.txt"; regName = "auhash"; break;
                 case "allgroups": updateFile = "allgroups_up.txt"; dataFile = "allgroups.txt"; regName = "aghash"; break;
                 case "groupmembers": updateFile = "group_members_up.txt"; dataFile = "group_members.txt"; regName = "gmhash"; break;
                 case "activeusers": updateFile = "output_up.txt"; dataFile = "output.txt"; regName = "uhash"; break;
                 case "groups": updateFile = "output_groups_up.txt"; dataFile = "output_groups.txt"; regName = "ghash"; break;
-                // An unknown param2 gets the same reply as a wrong key.
+                // An unknown name gets the same reply as a wrong key.
                 default: return "Hatali Parametre";
             }
             try
@@ -151,13 +146,13 @@ namespace SyvoRio.API
 
         /// <summary>Status for the HTTP layer: 200 (body always JSON), 400, 401, 429,
         /// or 503 for a temporary AD fault (retryable, unlike a wrong password).</summary>
-        internal static int GetControlJson(string param1, SteamData data, string ip, out string json)
+        internal static int GetControlJson(string key, SteamData data, string ip, out string json)
         {
             json = null;
             // The block is checked before the key, so a blocked address gets 429 rather than 401
             // and is not counted again.
             if (KeyBlocked(ip)) { json = AdSnapshot.ErrorJson("too many wrong keys from this address, try again in 15 minutes"); return 429; }
-            if (!KeyOk(param1, ip)) { json = AdSnapshot.ErrorJson("wrong key"); return 401; }
+            if (!KeyOk(key, ip)) { json = AdSnapshot.ErrorJson("wrong key"); return 401; }
             // A null Domain is allowed and lets PrincipalContext use the machine's own domain. An
             // empty string is rejected, so an empty domain segment in loginKey only ever means the
             // domain was omitted.
@@ -314,12 +309,12 @@ namespace SyvoRio.API
             return Common.ReadText(path);
         }
 
-        // ?param1 KEY : legacy form, answers True or False.
-        public string GetControl(string param1, SteamData data, string ip)
+        // Legacy form, answers True or False.
+        public string GetControl(string key, SteamData data, string ip)
         {
             // A null Domain passes this check. The user name is passed to ValidateCredentials
             // unchanged, including any DOMAIN\ prefix.
-            if (data == null || string.IsNullOrEmpty(data.User) || string.IsNullOrEmpty(data.Pass) || data.Domain == "" || !KeyOk(param1, ip))
+            if (data == null || string.IsNullOrEmpty(data.User) || string.IsNullOrEmpty(data.Pass) || data.Domain == "" || !KeyOk(key, ip))
                 return "Hatali Parametre";
             string loginKey = ip + "|" + (data.Domain ?? "").ToLowerInvariant() + "|" + data.User.ToLowerInvariant();
             // A blocked login answers False, the same as a wrong password.
