@@ -550,24 +550,16 @@ namespace SyvoRio.API
                     var insDir = Common.RegValue("INsdir");
                     insDir = insDir.Replace("\\", @"/");
                     var path = insDir + "Log.txt";
-                    StreamWriter stream = System.IO.File.AppendText(path);
+                    StreamWriter stream = File.AppendText(path);
                     stream.WriteLine(System.DateTime.Now.ToString() + " " + "Error: " + ex.ToString());
                     stream.Close();
                 }
-                var requestContent = Request.Content.ReadAsStringAsync().Result;
-                string temp = valid.ToString() ?? "";
 
-                return new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new StringContent(temp) };
-
-
-
+                return new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new StringContent(valid.ToString()) };
             }
             else
             {
-                var requestContent = Request.Content.ReadAsStringAsync().Result;
-                string temp = "Hatali Parametre";
-
-                return new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new StringContent(temp) };
+                return new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new StringContent("Hatali Parametre") };
             }
         }
     }
