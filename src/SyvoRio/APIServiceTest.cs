@@ -31,7 +31,7 @@ namespace SyvoRio
         public static string port;
         public static string ip;
         private IDisposable _server;
-        private readonly System.Collections.Generic.Dictionary<string, System.Diagnostics.Process> _running = new System.Collections.Generic.Dictionary<string, System.Diagnostics.Process>();
+        private readonly Dictionary<string, Process> _running = new Dictionary<string, Process>();
 
 
         public APIServiceTest()
@@ -79,7 +79,7 @@ namespace SyvoRio
         {
             try
             {
-                System.Diagnostics.Process previous;
+                Process previous;
                 if (_running.TryGetValue(exe, out previous) && previous != null)
                 {
                     if (!previous.HasExited)
@@ -93,7 +93,7 @@ namespace SyvoRio
                 }
                 // Process.Start can return null. The null check above then treats the entry as
                 // absent on the next run.
-                _running[exe] = System.Diagnostics.Process.Start(new ProcessStartInfo(installDir + "scripts/" + exe));
+                _running[exe] = Process.Start(new ProcessStartInfo(installDir + "scripts/" + exe));
             }
             catch (Exception e) { Common.Log(errorLabel + e); }
         }
@@ -118,7 +118,7 @@ namespace SyvoRio
             ReadAddress();
             ScriptAllRun();
 
-            System.IO.Directory.CreateDirectory(SyvoRio.API.ADUsersController.TempDir());
+            Directory.CreateDirectory(SyvoRio.API.ADUsersController.TempDir());
 
             lock (_running) { RunScript("server_rule.exe", "Error Failed to add Firewall Rule ="); }
 

@@ -292,12 +292,12 @@ namespace SyvoRio
         // a missing or null field stays null.
         private static ADUsersController.SteamData FromJson(string json)
         {
-            var map = new JavaScriptSerializer().DeserializeObject(json) as System.Collections.Generic.Dictionary<string, object>;
+            var map = new JavaScriptSerializer().DeserializeObject(json) as Dictionary<string, object>;
             // A JSON array or bare value is not a dictionary and yields null data.
             if (map == null) return null; // not a JSON object
             // The case-insensitive copy throws on names differing only in case, such as "user" and
             // "User". ReadBody catches that and leaves data null.
-            var fields = new System.Collections.Generic.Dictionary<string, object>(map, StringComparer.OrdinalIgnoreCase);
+            var fields = new Dictionary<string, object>(map, StringComparer.OrdinalIgnoreCase);
             Func<string, string> text = name =>
             {
                 object v;
@@ -311,7 +311,7 @@ namespace SyvoRio
 
         private static ADUsersController.SteamData FromForm(string form)
         {
-            var fields = new System.Collections.Generic.Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            var fields = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (var pair in form.Split('&'))
             {
                 var eq = pair.IndexOf('=');
@@ -452,9 +452,9 @@ namespace SyvoRio
             return Utf8;
         }
 
-        private static System.Collections.Generic.List<KeyValuePair<string, double>> ParseQualityList(string header)
+        private static List<KeyValuePair<string, double>> ParseQualityList(string header)
         {
-            var result = new System.Collections.Generic.List<KeyValuePair<string, double>>();
+            var result = new List<KeyValuePair<string, double>>();
             if (string.IsNullOrEmpty(header)) return result;
             foreach (var part in header.Split(','))
             {

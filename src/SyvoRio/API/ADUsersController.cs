@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.DirectoryServices;
+using System.DirectoryServices.AccountManagement;
 using System.IO;
 using System.Linq;
 using SyvoRio.Properties;
@@ -174,8 +175,7 @@ namespace SyvoRio.API
             {
                 AdSnapshot adGlobal = AdSnapshot.Get();
                 string localName = LoginName(data.User, adGlobal.DomainNetBios, adGlobal.DomainDns);
-                using (var pc = new System.DirectoryServices.AccountManagement.PrincipalContext(
-                    System.DirectoryServices.AccountManagement.ContextType.Domain, data.Domain))
+                using (var pc = new PrincipalContext(ContextType.Domain, data.Domain))
                 {
                     // A null localName (foreign domain prefix or empty user part) leaves valid
                     // false and up null. That yields NOUSER and counts as a failure.
@@ -194,7 +194,7 @@ namespace SyvoRio.API
                     }
                     else
                     {
-                        System.DirectoryServices.SearchResult sr = new DirectorySearcher(
+                        SearchResult sr = new DirectorySearcher(
                             (DirectoryEntry)up.GetUnderlyingObject(), "(objectClass=*)",
                             new[] { "sAMAccountName", "objectGUID", "objectSid", "primaryGroupID", "memberOf",
                                 "distinguishedName", "userAccountControl", "msDS-User-Account-Control-Computed",
@@ -254,18 +254,14 @@ namespace SyvoRio.API
 
         /// <summary>Finds the account by sAMAccountName (also for DOMAIN\user) or by
         /// UserPrincipalName (user@domain).</summary>
-        static System.DirectoryServices.AccountManagement.UserPrincipal FindLoginAccount(
-            System.DirectoryServices.AccountManagement.PrincipalContext pc, string login)
+        static UserPrincipal FindLoginAccount(PrincipalContext pc, string login)
         {
             // Callers in this class pass LoginName's result, which has no backslash, so the first
             // branch applies only to other callers.
             int slash = login.IndexOf('\\');
-            if (slash >= 0) return System.DirectoryServices.AccountManagement.UserPrincipal.FindByIdentity(
-                pc, System.DirectoryServices.AccountManagement.IdentityType.SamAccountName, login.Substring(slash + 1));
-            if (login.Contains("@")) return System.DirectoryServices.AccountManagement.UserPrincipal.FindByIdentity(
-                pc, System.DirectoryServices.AccountManagement.IdentityType.UserPrincipalName, login);
-            return System.DirectoryServices.AccountManagement.UserPrincipal.FindByIdentity(
-                pc, System.DirectoryServices.AccountManagement.IdentityType.SamAccountName, login);
+            if (slash >= 0) return UserPrincipal.FindByIdentity(pc, IdentityType.SamAccountName, login.Substring(slash + 1));
+            if (login.Contains("@")) return UserPrincipal.FindByIdentity(pc, IdentityType.UserPrincipalName, login);
+            return UserPrincipal.FindByIdentity(pc, IdentityType.SamAccountName, login);
         }
 
         /// <summary>The login without its domain prefix, or null when a "DOMAIN\user"
@@ -323,7 +319,7 @@ namespace SyvoRio.API
             bool b = false;
             try
             {
-                using (var pc = new System.DirectoryServices.AccountManagement.PrincipalContext(System.DirectoryServices.AccountManagement.ContextType.Domain, data.Domain))
+                using (var pc = new PrincipalContext(ContextType.Domain, data.Domain))
                     b = pc.ValidateCredentials(data.User, data.Pass);
                 // Reset and Fail sit inside the try, so an exception from ValidateCredentials
                 // leaves the counter unchanged and answers False.
