@@ -316,14 +316,14 @@ namespace SyvoRio.API
             // A blocked login answers False, the same as a wrong password.
             if (LoginFailures.IsBlocked(loginKey, DateTime.UtcNow))
                 return Boolean.FalseString;
-            bool b = false;
+            bool valid = false;
             try
             {
                 using (var pc = new PrincipalContext(ContextType.Domain, data.Domain))
-                    b = pc.ValidateCredentials(data.User, data.Pass);
+                    valid = pc.ValidateCredentials(data.User, data.Pass);
                 // Reset and Fail sit inside the try, so an exception from ValidateCredentials
                 // leaves the counter unchanged and answers False.
-                if (b) LoginFailures.Reset(loginKey);
+                if (valid) LoginFailures.Reset(loginKey);
                 else
                 {
                     LoginFailures.Fail(loginKey, DateTime.UtcNow);
@@ -335,7 +335,7 @@ namespace SyvoRio.API
             {
                 Common.Log("Error: " + ex);
             }
-            return b.ToString();
+            return valid.ToString();
         }
 
     }
